@@ -13,11 +13,12 @@ namespace MyHRBLL.HrLog
         public static void WriteLog(string strLog, string logName)
         {
             string folder = Path.Combine(AppContext.BaseDirectory, "Log");
+            DateTime now = DateTime.Now;
             lock (_lock)
             {
                 Directory.CreateDirectory(folder);
-                File.AppendAllText(Path.Combine(folder, logName + DateTime.Now.ToString("yyyyMMdd") + ".log"),
-                    DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + strLog + Environment.NewLine);
+                File.AppendAllText(Path.Combine(folder, logName + now.ToString("yyyyMMdd") + ".log"),
+                    now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + strLog + Environment.NewLine);
             }
         }
     }
