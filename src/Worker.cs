@@ -53,6 +53,7 @@ namespace HrDDCardAutoSyn
         {
             // The loop checks every account about once a second. A sync that throws is logged, and
             // it does not stop the service.
+            _stoppingToken = stoppingToken;
             while (!stoppingToken.IsCancellationRequested)
             {
                 try
@@ -306,7 +307,7 @@ namespace HrDDCardAutoSyn
                 return;
             }
 
-            THRDAL dal = new THRDAL();
+            using THRDAL dal = new THRDAL();
             string userIdFieldName = "A0188";
             string syncUserSql;
             // The user-id column name is looked up once and cached in a static dictionary for the
@@ -374,9 +375,14 @@ namespace HrDDCardAutoSyn
                         bool isnextget;
                         do
                         {
-                            // The one-second sleep runs before every request, including the first,
-                            // so batches of fifty are always spaced at least a second apart.
-                            Thread.Sleep(1000);
+                            // The one-second wait runs before every request, including the first,
+                            // so batches of fifty are always spaced at least a second apart. When the
+                            // service stops, the run ends here without stamping the time, so the
+                            // schedule tries again after a restart.
+                            if (_stoppingToken.WaitHandle.WaitOne(1000))
+                            {
+                                return;
+                            }
                             WriteLog("请求计数器：" + getCardRequestCount++ + " AppName：" + model.AppName);
                             result = DdClass.GetCardList(accessToken, JsonConvert.SerializeObject(cardParasModel));
                             // Error code 90002 is the only one that is retried. getCountUnsame
@@ -438,7 +444,10 @@ namespace HrDDCardAutoSyn
                 bool isnextget;
                 do
                 {
-                    Thread.Sleep(1000);
+                    if (_stoppingToken.WaitHandle.WaitOne(1000))
+                    {
+                        return;
+                    }
                     WriteLog("请求计数器：" + getCardRequestCount++);
                     result = DdClass.GetCardList(accessToken, JsonConvert.SerializeObject(cardParasModel));
                     isnextget = result.errcode != "90002";
@@ -595,6 +604,7 @@ namespace HrDDCardAutoSyn
             }
         }
         private DingDingClass dd = new DingDingClass();
+        private CancellationToken _stoppingToken;
 
 
         /// <summary>

@@ -19,7 +19,7 @@ namespace MyHRDAL
     /// <summary>
     /// 数据访问：SQL Server 直接执行 THRCommand.SqlCommand；MySql 以同样的语句、命令类型和参数经 MySqlConnector 执行
     /// </summary>
-    public class THRDAL
+    public class THRDAL : IDisposable
     {
         /// <summary>
         /// 数据库类型，Program 从配置设置
@@ -113,6 +113,14 @@ namespace MyHRDAL
                 _readerConnection.Close();
                 _readerConnection = null;
             }
+        }
+
+        /// <summary>
+        /// 同 Close：一次运行中途返回或抛出时，读取器的连接也随之关闭
+        /// </summary>
+        public void Dispose()
+        {
+            Close();
         }
 
         private static DbConnection CreateConnection()
