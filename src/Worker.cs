@@ -555,15 +555,12 @@ namespace HrDDCardAutoSyn
         {
             foreach (var item in input)
             {
-                DateTime cardDate = ConvertToTime(item.workDate);
-                DateTime cardTime = ConvertToTime(item.userCheckTime);
                 THRDAL dal = new THRDAL();
-                string sql = string.Empty;
                 // A record is skipped when one with the same date, time, user, address and
                 // configuration already exists. This makes repeated syncs over overlapping windows
                 // add nothing new. The MySQL form gives the same check through INSERT SELECT FROM
                 // DUAL.
-                sql = @"IF NOT EXISTS(SELECT 1 FROM Dd_Card WHERE Card_Date=@Card_Date AND Card_Time=@Card_Time And UserId=@UserId AND UserAddress=@UserAddress and DdAttCardBasicId=@DdAttCardBasicId) ";
+                string sql = @"IF NOT EXISTS(SELECT 1 FROM Dd_Card WHERE Card_Date=@Card_Date AND Card_Time=@Card_Time And UserId=@UserId AND UserAddress=@UserAddress and DdAttCardBasicId=@DdAttCardBasicId) ";
                 sql += @"BEGIN Insert Dd_Card(UserId,Card_Date,Card_Time,SourceType,UserAddress,OutsideRemark,OpDate,OpName,locationResult,deviceId,DdAttCardBasicId,invalidRecordType,invalidRecordMsg,timeResult)values(@UserId,@Card_Date,@Card_Time,@SourceType,@UserAddress,@OutsideRemark,@OpDate,@OpName,@locationResult,@deviceId,@DdAttCardBasicId,@invalidRecordType,@invalidRecordMsg,@timeResult) End";
                 if (THRDAL.DBType == DBType.MySql)
                 {
@@ -593,8 +590,7 @@ namespace HrDDCardAutoSyn
                     if (!dal.ExecuteNonQuery(cmd))
                     {
                         dal.RollBack();
-                        Exception ex = dal.LastException;
-                        throw ex;
+                        throw dal.LastException;
                     }
                 }
                 finally
