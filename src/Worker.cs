@@ -246,12 +246,12 @@ namespace HrDDCardAutoSyn
             if (isBeginSync)
             {
 
-                if (DateTime.Now.Minute == (Convert.ToInt16(model.AutoSyncMinutes)))
+                if (DateTime.Now.Minute == Convert.ToInt16(model.AutoSyncMinutes))
                 {
                     // The one-minute gap after the last sync keeps the per-second loop from
                     // syncing again within the same matching minute. The hour has to be enabled
                     // and the minute has to equal AutoSyncMinutes.
-                    if (DateTime.Now > (Convert.ToDateTime(lastAutoSyncTime)).AddMinutes(1))
+                    if (DateTime.Now > Convert.ToDateTime(lastAutoSyncTime).AddMinutes(1))
                     {
                         if (model.AutoAsyncErrCount < 4)
                         {
