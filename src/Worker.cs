@@ -313,19 +313,19 @@ namespace HrDDCardAutoSyn
             // The user-id column name is looked up once and cached in a static dictionary for the
             // life of the process. If DDFieldMap has no row, A0188 is used and the lookup runs
             // again on the next sync.
-            if (!_dictionary.ContainsKey("DDFieldMap_UserId"))
+            if (!_ddFieldMapCache.ContainsKey("DDFieldMap_UserId"))
             {
                 syncUserSql = "Select UserId From DDFieldMap ";
                 object objUserId = dal.ExecuteScalar(syncUserSql);
                 if (objUserId != null)
                 {
-                    _dictionary.Add("DDFieldMap_UserId", objUserId.ToString());
+                    _ddFieldMapCache.Add("DDFieldMap_UserId", objUserId.ToString());
                     userIdFieldName = objUserId.ToString();
                 }
             }
             else
             {
-                userIdFieldName = _dictionary["DDFieldMap_UserId"];
+                userIdFieldName = _ddFieldMapCache["DDFieldMap_UserId"];
             }
             // The column name and AutoSyncUserCondition are joined straight into the SQL text. The
             // condition has to be a valid WHERE fragment, and an empty or blank condition selects
@@ -755,7 +755,7 @@ namespace HrDDCardAutoSyn
         /// <summary>
         /// This is shared across all accounts, so every account uses the same user-id column name.
         /// </summary>
-        private static Dictionary<string, string> _dictionary = new Dictionary<string, string>();
+        private static Dictionary<string, string> _ddFieldMapCache = new Dictionary<string, string>();
     }
     /// <summary> 
     /// 考勤结果DTO，对于异常打卡时表示为异常打卡，有打卡记录时对应CheckRecordDto
