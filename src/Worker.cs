@@ -285,9 +285,8 @@ namespace HrDDCardAutoSyn
         public void GetCard(DdNewAttCardBasicDto model)
         {
             WriteLog("获取打卡开始！AppName：" + model.AppName);
-            // The token is cached under the AppKey for 110, in units decided by SystemCacheHelper.
-            // A token with no access_token counts as an error, but a null token returns without
-            // counting.
+            // The token is cached under the AppKey for 110 minutes. A token with no access_token
+            // counts as an error, but a null token returns without counting.
             DdTokenModel token = SystemCacheHelper.GetByCache<DdTokenModel>(model.AppKey);
             if (token == null)
             {
